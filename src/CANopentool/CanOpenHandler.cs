@@ -119,6 +119,7 @@ namespace CANopentool
 				// No COB-ID is awaited until a transfer sets waitForID, so the supervision thread
 				// queues nothing before then.
 				waitForID = INVALID_ID;
+				m_receiveQueue = new Queue<StdCanMessage>();
 							
 				// Start Supervision Thread
 				supervisionRunning = true;
@@ -1243,7 +1244,6 @@ namespace CANopentool
 		public void Supervision()
 		{
 			StdCanMessage message = new StdCanMessage();
-			m_receiveQueue = new Queue<StdCanMessage>();
 			bool ret;
 			while (supervisionRunning == true) {
 				for (int i = 0; i < 100 && supervisionRunning == true; i++)
