@@ -380,7 +380,7 @@ namespace CANopentool
 
 					// The mask keeps only the command bits of the end request and ignores the
 					// unused-byte count held in bits 2 to 4.
-					if ((recvMessage.data[0] & 0xE5) == 0xC1) {
+					if ((recvMessage.data[0] & 0xE3) == 0xC1) {
 						waiting = false;
 					}
 					if (recvMessage.data[0] == 0x80){
@@ -687,7 +687,7 @@ namespace CANopentool
 					}
 					switch (state) {
 					case downloadstate.WAITFORDOWNLOAD:
-						if (recvMsg.data[0] == 0xC2){ // SDO Block Download Request
+						if ((recvMsg.data[0] & 0xFB) == 0xC2){ // SDO Block Download Request, with or without the client's CRC bit
 							index = (ushort)(recvMsg.data[1] + (recvMsg.data[2]<<8));
 							subindex = (char)recvMsg.data[3];
 							// The announced size is read as little-endian from bytes 4 to 7 and
@@ -1257,12 +1257,12 @@ namespace CANopentool
 							if(m_NmtState != null)
 								m_NmtState(message.id - 0x700, message.data[0]);
 						}
-						// Emergency frames use 0x80 + node ID. Byte order here is big-endian for
-						// the code and the user-defined part, as read from the frame.
-						if(message.id > 0x80 && message.id < 0xFF){
+						// Emergency frames use 0x80 + node ID. The code is little-endian, as CANopen
+						// sends it; the user-defined part is read big-endian from the frame.
+						if(message.id > 0x80 && message.id <= 0xFF){
 							if (m_Emcy != null)
 							{
-								long code = (message.data[1] + (message.data[0] << 8));
+								long code = (message.data[0] + (message.data[1] << 8));
 								long register = message.data[2];
 								long userdefined = (message.data[3] << 24) + (message.data[4] << 16) + (message.data[5] << 8) + message.data[6];
 								m_Emcy(message.id-0x80, code, register, userdefined);
