@@ -109,6 +109,12 @@ namespace CanOpenNode
         private static void Sdo(byte[] d)
         {
             byte command = d[0];
+            if (command == 0x80)
+            {
+                transfer = Transfer.None;
+                return;
+            }
+
             switch (transfer)
             {
                 case Transfer.BlockDownload:
@@ -148,9 +154,6 @@ namespace CanOpenNode
             }
 
             transfer = Transfer.None;
-            if (command == 0x80)
-                return;
-
             key = (uint)(d[1] | d[2] << 8) << 8 | d[3];
             byte[] value;
             if ((command & 0xE2) == 0x22)
