@@ -132,27 +132,22 @@ namespace Ixxat.Vci3.Bal.Can
 
     /// <summary>
     /// Bit timing of a line, as two timing bytes. The simulated net carries frames whatever the
-    /// timing; the stand-in's presets hold their rate in kbit/s.
+    /// timing, so the stand-in keeps none.
     /// </summary>
     public struct CanBitrate
     {
-        public static readonly CanBitrate Cia10KBit = new CanBitrate(0, 10);
-        public static readonly CanBitrate Cia20KBit = new CanBitrate(0, 20);
-        public static readonly CanBitrate Cia50KBit = new CanBitrate(0, 50);
-        public static readonly CanBitrate _100KBit = new CanBitrate(0, 100);
-        public static readonly CanBitrate Cia125KBit = new CanBitrate(0, 125);
-        public static readonly CanBitrate Cia250KBit = new CanBitrate(0, 250);
-        public static readonly CanBitrate Cia500KBit = new CanBitrate(1, 244);
-        public static readonly CanBitrate Cia800KBit = new CanBitrate(3, 32);
-        public static readonly CanBitrate Cia1000KBit = new CanBitrate(3, 232);
-
-        public readonly byte Btr0;
-        public readonly byte Btr1;
+        public static readonly CanBitrate Cia10KBit = new CanBitrate();
+        public static readonly CanBitrate Cia20KBit = new CanBitrate();
+        public static readonly CanBitrate Cia50KBit = new CanBitrate();
+        public static readonly CanBitrate _100KBit = new CanBitrate();
+        public static readonly CanBitrate Cia125KBit = new CanBitrate();
+        public static readonly CanBitrate Cia250KBit = new CanBitrate();
+        public static readonly CanBitrate Cia500KBit = new CanBitrate();
+        public static readonly CanBitrate Cia800KBit = new CanBitrate();
+        public static readonly CanBitrate Cia1000KBit = new CanBitrate();
 
         public CanBitrate(byte btr0, byte btr1)
         {
-            Btr0 = btr0;
-            Btr1 = btr1;
         }
     }
 
