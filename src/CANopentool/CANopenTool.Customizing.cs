@@ -23,6 +23,12 @@ namespace CANopentool
         private ExtCanMessage extMsg;
 
         /// <summary>
+        /// The bit timing and the mode that Init or InitExtended started the line with, for Reset.
+        /// </summary>
+        private Ixxat.Vci3.Bal.Can.CanBitrate timing;
+        private bool extended;
+
+        /// <summary>
         /// Opens the first device found on port net, where net is 1-based, and starts the line in
         /// standard 11-bit mode at baudRate kbit/s. Any failure reports an error, releases what was
         /// opened and returns false.
@@ -33,6 +39,7 @@ namespace CANopentool
             // starts with fresh objects.
             msg = new Ixxat.Vci3.Bal.Can.CanMessage();
             extMsg = new ExtCanMessage();
+            extended = false;
             try
             {
                 // get the VCI device manager
@@ -73,7 +80,7 @@ namespace CANopentool
                         writer = channel.GetMessageWriter();
 
                         //configure and start the CAN controller
-                        Ixxat.Vci3.Bal.Can.CanBitrate timing = Ixxat.Vci3.Bal.Can.CanBitrate.Cia125KBit;//default
+                        timing = Ixxat.Vci3.Bal.Can.CanBitrate.Cia125KBit;//default
 
 
                         // Any rate not listed, for example 1, keeps the 125 kbit/s default set
@@ -164,6 +171,7 @@ namespace CANopentool
         public bool InitExtended(int baudRate, uint net)
         {
             msg = new Ixxat.Vci3.Bal.Can.CanMessage();
+            extended = true;
             try
             {
                 deviceManager = Ixxat.Vci3.VciServer.GetDeviceManager();
@@ -185,7 +193,7 @@ namespace CANopentool
                         reader = channel.GetMessageReader();
                         writer = channel.GetMessageWriter();
 
-                        Ixxat.Vci3.Bal.Can.CanBitrate timing = Ixxat.Vci3.Bal.Can.CanBitrate.Cia125KBit;//default
+                        timing = Ixxat.Vci3.Bal.Can.CanBitrate.Cia125KBit;//default
 
                         switch (baudRate)
                         {
@@ -194,6 +202,9 @@ namespace CANopentool
                                 break;
                             case 20:
                                 timing = Ixxat.Vci3.Bal.Can.CanBitrate.Cia20KBit;
+                                break;
+                            case 100:
+                                timing = Ixxat.Vci3.Bal.Can.CanBitrate._100KBit;
                                 break;
                             case 50:
                                 timing = Ixxat.Vci3.Bal.Can.CanBitrate.Cia50KBit;
@@ -329,13 +340,13 @@ namespace CANopentool
         }
 
         /// <summary>
-        /// Restarts the line at a fixed 250 kbit/s in standard mode, whatever rate Init used.
+        /// Restarts the line at the rate and in the mode that Init or InitExtended used.
         /// </summary>
         public void Reset()
         {
             control.ResetLine();
-            control.InitLine(Ixxat.Vci3.Bal.Can.CanOperatingModes.Standard | Ixxat.Vci3.Bal.Can.CanOperatingModes.ErrFrame, Ixxat.Vci3.Bal.Can.CanBitrate.Cia250KBit);
-            control.SetAccFilter(Ixxat.Vci3.Bal.Can.CanFilter.Std, (uint)Ixxat.Vci3.Bal.Can.CanAccCode.All, (uint)Ixxat.Vci3.Bal.Can.CanAccMask.All);
+            control.InitLine((extended ? Ixxat.Vci3.Bal.Can.CanOperatingModes.Extended : Ixxat.Vci3.Bal.Can.CanOperatingModes.Standard) | Ixxat.Vci3.Bal.Can.CanOperatingModes.ErrFrame, timing);
+            control.SetAccFilter(extended ? Ixxat.Vci3.Bal.Can.CanFilter.Ext : Ixxat.Vci3.Bal.Can.CanFilter.Std, (uint)Ixxat.Vci3.Bal.Can.CanAccCode.All, (uint)Ixxat.Vci3.Bal.Can.CanAccMask.All);
             control.StartLine();
         }
 

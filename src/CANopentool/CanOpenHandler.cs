@@ -219,7 +219,7 @@ namespace CANopentool
 			uint tmpSize;
 
 			// open output file
-			sw = new System.IO.StreamWriter(@"c:\tmp.xml");
+			sw = new System.IO.StreamWriter(@"c:\tmp.xml", false, System.Text.Encoding.GetEncoding(28591));
 			
 			//-- START - INIT SEQUENCE
 			//prepare the service data unit to send
@@ -253,7 +253,9 @@ namespace CANopentool
 			bool waiting = true;
 			while (waiting && running) {
 				if (m_receiveQueue.Count > 0) {
-					recvMessage = m_receiveQueue.Dequeue();
+					lock (thislock) {
+						recvMessage = m_receiveQueue.Dequeue();
+					}
 					if (recvMessage.data[0] == 0xC2
 						&& recvMessage.data[1] == index % 256
 						&& recvMessage.data[2] == index / 256
@@ -268,6 +270,7 @@ namespace CANopentool
 						&& recvMessage.data[1] == index % 256
 						&& recvMessage.data[2] == index / 256
 						&& recvMessage.data[3] == subIndex){
+						num_bytes = recvMessage.data[4] + ((uint)recvMessage.data[5] << 8) + ((uint)recvMessage.data[6] << 16) + ((uint)recvMessage.data[7] << 24);
 						lastmessage = true;
 						waiting = false;
 					}
@@ -376,7 +379,9 @@ namespace CANopentool
 			waiting = true;
 			while (waiting && running == true) {
 				if (m_receiveQueue.Count > 0) {
-					recvMessage = m_receiveQueue.Dequeue();
+					lock (thislock) {
+						recvMessage = m_receiveQueue.Dequeue();
+					}
 
 					// The mask keeps only the command bits of the end request and ignores the
 					// unused-byte count held in bits 2 to 4.
@@ -396,6 +401,18 @@ namespace CANopentool
 			// received final response
 			myTimer.Stop();
 			myTimer.Dispose();
+
+			if (!running){
+				waitForID = INVALID_ID;
+				return SENDRESULT.RESULT_TIMEOUT;
+			}
+
+			// answer the end request
+			sendMessage.data[0] = 0xA1;
+			sendMessage.data[1] = 0x00;
+			sendMessage.data[2] = 0x00;
+			can.SendMessage(sendMessage);
+			waitForID = INVALID_ID;
 
 			return SENDRESULT.RESULT_OK;
 		}
@@ -708,7 +725,7 @@ namespace CANopentool
 						}
 						else{ // cancel transfer
 
-							SendAbortMessage(id);
+							SendAbortMessage(id, 0x580);
 						}
 						break;
 					case downloadstate.DOWNLOADING:
@@ -747,7 +764,7 @@ namespace CANopentool
 							}
 						}
 						else{
-							SendAbortMessage(id);
+							SendAbortMessage(id, 0x580);
 							state = downloadstate.WAITFORDOWNLOAD;
 						}
 						break;
@@ -769,12 +786,12 @@ namespace CANopentool
 								can.SendMessage(sendMsg);
 							}
 							else{
-								SendAbortMessage(id);
+								SendAbortMessage(id, 0x580);
 							}
 							state=downloadstate.WAITFORDOWNLOAD;
 						}
 						else{
-							SendAbortMessage(id);
+							SendAbortMessage(id, 0x580);
 							state=downloadstate.WAITFORDOWNLOAD;
 						}
 						break;
@@ -784,11 +801,11 @@ namespace CANopentool
 			}
 		}
 		
-		public void SendAbortMessage(uint id) 
+		public void SendAbortMessage(uint id, uint baseId = 0x600) 
 		{
 			StdCanMessage sendMessage = new StdCanMessage();
 			sendMessage.length = 8;
-			sendMessage.id = (short)(0x600 + id);
+			sendMessage.id = (short)(baseId + id);
 			sendMessage.data[0] = 0x80;
 			sendMessage.data[1] = 0x00;
 			sendMessage.data[2] = 0x00;
@@ -1007,7 +1024,7 @@ namespace CANopentool
 					}
 				}
 				if (gotmessage) {
-					if (transfering) { // segmented transfer (more than 4 bytes)
+					if (transfering && recvmsg.data[0] != 0x80) { // segmented transfer (more than 4 bytes)
 						// Bit 0 marks the last segment, and bits 1 to 3 give the number of bytes
 						// in that segment that carry no data.
 						uint n = (uint)(recvmsg.data[0] & 0x1);
@@ -1021,7 +1038,7 @@ namespace CANopentool
 						tmpchar[4] = (char)recvmsg.data[5];
 						tmpchar[5] = (char)recvmsg.data[6];
 						tmpchar[6] = (char)recvmsg.data[7];
-						sb.Append(tmpchar);
+						sb.Append(tmpchar, 0, (int)(7 - len));
 						if (n == 1) { // n=1 means last message
 							running = false;
 							break;
@@ -1046,7 +1063,7 @@ namespace CANopentool
 							can.SendMessage(sendmsg);
 						}
 					}
-					else { // expedited transfer (<= 4 bytes)
+					else { // expedited transfer (<= 4 bytes), or an abort
 						if (recvmsg.data[0] == 0x80) { // error
 							sb.Append("Error - SDO abort received");	
 							size = 0;
@@ -1284,13 +1301,13 @@ namespace CANopentool
 		
 		public void GenerateSync(int sleep){
 			m_syncTime = sleep;
-			// A sleep of zero stops a running sync thread; any other value starts a new sync
-			// thread.
+			// A sleep of zero stops a running sync thread; any other value starts a sync thread,
+			// or sets the interval of the one that runs.
 			if(syncrunning && sleep == 0){
 				syncrunning = false;
 				syncThread.Join();
 			}
-			else{
+			else if(!syncrunning && sleep != 0){
 				syncThread = new Thread(Sync);
 				syncrunning = true;
 				syncThread.Start();

@@ -46,25 +46,25 @@ namespace CanConnection
         public static extern int CanReceiveEx(IntPtr hInterface, ref CanMsg pCanMsg, ref UInt32 dataLength, IntPtr pCanMsgSel, UInt32 frameTypeSel, ref UInt32 pFrameType, UInt32 milliseconds);
 
         /// <summary>
-        /// These declarations take the handle as int, unlike the IntPtr returned by the open calls.
+        /// These declarations take the handle as the IntPtr that the open calls return.
         /// </summary>
         [DllImport("can.dll", EntryPoint = "CanEnableRemoteFrame")]
-        public static extern int CanEnableRemoteFrame(int hInterface, UInt32 id);
+        public static extern int CanEnableRemoteFrame(IntPtr hInterface, UInt32 id);
 
         [DllImport("can.dll", EntryPoint="CanDisableRemoteFrame")]
-        public static extern int CanDisableRemoteFrame(int hInterface, UInt32 id);
+        public static extern int CanDisableRemoteFrame(IntPtr hInterface, UInt32 id);
 
         [DllImport("can.dll", EntryPoint="CanEnumRemoteFrame")]
-        public static extern UInt32 CanEnumRemoteFrame(int hInterface, UInt32 index, ref UInt32 pId, ref UInt32 pFrameType);
+        public static extern UInt32 CanEnumRemoteFrame(IntPtr hInterface, UInt32 index, ref UInt32 pId, ref UInt32 pFrameType);
 
         [DllImport("can.dll", EntryPoint="CanGetStatistics")]
-        public static extern int CanGetStatistics(int hInterface, ref CanStatistics pStatistics);
+        public static extern int CanGetStatistics(IntPtr hInterface, ref CanStatistics pStatistics);
 
         [DllImport("can.dll", EntryPoint="CanGetLastTimeStamp")]
         public static extern int CanGetLastTimeStamp(IntPtr hInterface, ref ulong pTimeStamp);
 
        [DllImport("can.dll", EntryPoint="CanGetProperties")]
-        public static extern int CanGetProperties(int hInterface, ref CanProperties pProperties);
+        public static extern int CanGetProperties(IntPtr hInterface, ref CanProperties pProperties);
 
 
 

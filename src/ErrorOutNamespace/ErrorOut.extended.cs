@@ -147,8 +147,8 @@ namespace ErrorOutNamespace
                 string[] pendingInfo;
                 // Shows the queued errors one by one as modal dialogs, in the order they arrived.
                 // The loop exits once PopPendingInfo finds the queue empty, and that call also
-                // clears m_thread. The start parameter is not used, because items are taken from
-                // the queue instead.
+                // disposes the form and clears m_thread. The start parameter is not used, because
+                // items are taken from the queue instead.
                 do
                 {
                     // Get the next pending info. If none, then the PopPendingInfo call will end this thread.
@@ -171,13 +171,6 @@ namespace ErrorOutNamespace
                     }
                 }
                 while (pendingInfo != null);
-
-                // Clean up.
-                if (m_form != null)
-                {
-                    m_form.Dispose();
-                    m_form = null;
-                }
             }
             /// <summary>
             /// Gets an item of the info with normalized line breaks
@@ -274,9 +267,16 @@ namespace ErrorOutNamespace
                     int itemCount = m_listOfPendingInfo.Count - 1;
                     // Clearing m_thread inside the lock means the next PushInfo starts a new
                     // thread, since a thread cannot be restarted once it has run. The thread then
-                    // ends after this call.
+                    // ends after this call. Its form is disposed first, under the same lock, so
+                    // that the new thread creates a form of its own.
                     if (itemCount == -1)
                     {
+                        // Clean up.
+                        if (m_form != null)
+                        {
+                            m_form.Dispose();
+                            m_form = null;
+                        }
                         m_thread = null;
                         return null;
                     }

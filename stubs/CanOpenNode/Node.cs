@@ -150,6 +150,11 @@ namespace CanOpenNode
                             BlockUploadEnd();
                         return;
                     }
+                    if (command == 0xA1)
+                    {
+                        transfer = Transfer.None;
+                        return;
+                    }
                     break;
             }
 
@@ -291,13 +296,13 @@ namespace CanOpenNode
         }
 
         /// <summary>
-        /// The end request of a block upload: the unused bytes of the last segment and the CRC.
+        /// The end request of a block upload: the unused bytes of the last segment and the CRC. The
+        /// client's end response 0xA1 ends the transfer.
         /// </summary>
         private static void BlockUploadEnd()
         {
             int unused = 6 - (sending.Length - 1) % 7;
             ushort check = Crc(sending);
-            transfer = Transfer.None;
             Reply((byte)(0xC1 | unused << 2), (byte)check, (byte)(check >> 8));
         }
 

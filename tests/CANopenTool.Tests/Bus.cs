@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using CANopentool;
 using ErrorOutNamespace;
+using Maximatecc.SimTecc;
 using Xunit;
 
 namespace CANopenTool.Tests
@@ -65,6 +68,35 @@ namespace CANopenTool.Tests
                 Assert.True(watch.ElapsedMilliseconds < 10000, "timed out waiting for " + what);
                 Thread.Sleep(10);
             }
+        }
+
+        /// <summary>
+        /// Plays node 5 on CAN1 from a script: the n-th request on 0x605 is answered on 0x585 with
+        /// the frames of answers[n]. Gives the requests once none has come for a second.
+        /// </summary>
+        public static Task<List<byte[]>> Serve(params byte[][][] answers)
+        {
+            int handle = SimCan.CanOpen("CAN1");
+            return Task.Run(() =>
+            {
+                List<byte[]> requests = new List<byte[]>();
+                CanMsg msg = new CanMsg();
+                uint length = 0;
+                uint remote = 0;
+                while (SimCan.CanReceive(handle, ref msg, ref length, null, FrameType.STANDARD_FRAME, ref remote, 1000) != 0)
+                {
+                    if (msg.id != 0x605)
+                        continue;
+                    requests.Add((byte[])msg.data.Clone());
+                    foreach (byte[] data in requests.Count <= answers.Length ? answers[requests.Count - 1] : new byte[0][])
+                    {
+                        CanMsg answer = new CanMsg { id = 0x585 };
+                        data.CopyTo(answer.data, 0);
+                        SimCan.CanSend(handle, ref answer, 8, FrameType.STANDARD_FRAME);
+                    }
+                }
+                return requests;
+            });
         }
 
         /// <summary>

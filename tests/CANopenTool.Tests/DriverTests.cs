@@ -82,6 +82,8 @@ namespace CANopenTool.Tests
             Assert.True(standard.Init(125, 1));
             try
             {
+                // A restarted line keeps its extended mode.
+                extended.Reset();
                 ExtCanMessage ext = new ExtCanMessage();
                 ext.id = 0x18FF1234;
                 ext.length = 2;
