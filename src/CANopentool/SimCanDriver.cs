@@ -39,36 +39,34 @@ namespace CANopentool
 
         public bool SendMessage(StdCanMessage msg)
         {
-            CanMsg CanMsg = new CanMsg();
-            CanMsg.id = (uint)msg.id;
+            CanMsg canMsg = new CanMsg();
+            canMsg.id = (uint)msg.id;
 
-            CanMsg.data[0] = msg.data[0];
-            CanMsg.data[1] = msg.data[1];
-            CanMsg.data[2] = msg.data[2];
-            CanMsg.data[3] = msg.data[3];
-            CanMsg.data[4] = msg.data[4];
-            CanMsg.data[5] = msg.data[5];
-            CanMsg.data[6] = msg.data[6];
-            CanMsg.data[7] = msg.data[7];
+            canMsg.data[0] = msg.data[0];
+            canMsg.data[1] = msg.data[1];
+            canMsg.data[2] = msg.data[2];
+            canMsg.data[3] = msg.data[3];
+            canMsg.data[4] = msg.data[4];
+            canMsg.data[5] = msg.data[5];
+            canMsg.data[6] = msg.data[6];
+            canMsg.data[7] = msg.data[7];
 
-            CanMsg.rmr = msg.rtr;
+            canMsg.rmr = msg.rtr;
 
             // All 8 data bytes are always copied, and the real payload length is passed
             // separately. A nonzero return value means success.
-            return SimCan.CanSend(mHInterface, ref CanMsg, (uint)msg.length, 0) == 0 ? false : true;
+            return SimCan.CanSend(mHInterface, ref canMsg, (uint)msg.length, 0) != 0;
         }
 
         public bool GetMessage(out StdCanMessage msg, uint timeout)
         {
             CanMsg canMsg = new CanMsg();
             msg = new StdCanMessage();
-            uint PayloadLength = new uint();
+            uint PayloadLength = 0;
             uint IsRemoteFrame = 0;
-            int ret = 0;
-
             // Only standard frames are requested. The call waits up to timeout, and a return of 0
             // means nothing was received.
-            ret = SimCan.CanReceive(mHInterface, ref canMsg, ref PayloadLength, null, FrameType.STANDARD_FRAME,
+            int ret = SimCan.CanReceive(mHInterface, ref canMsg, ref PayloadLength, null, FrameType.STANDARD_FRAME,
                                         ref IsRemoteFrame, timeout);
 
             if (ret == 0)
@@ -85,7 +83,7 @@ namespace CANopentool
             msg.data[5] = canMsg.data[5];
             msg.data[6] = canMsg.data[6];
             msg.data[7] = canMsg.data[7];
-            msg.rtr = (IsRemoteFrame == 0) ? false : true;
+            msg.rtr = IsRemoteFrame != 0;
 
             return true;
         }

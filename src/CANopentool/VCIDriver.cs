@@ -132,8 +132,7 @@ namespace CANopentool
                     }
                     else
                     {
-                        string strErr = "VCI3Driver FAILED CHANNEL CONTROL SECTION";
-                        ErrorOutNamespace.ErrorOut.ReportErrorCanInitError(strErr);
+                        ErrorOutNamespace.ErrorOut.ReportErrorCanInitError("VCI3Driver FAILED CHANNEL CONTROL SECTION");
 
                         Close();
                         return false;
@@ -141,8 +140,7 @@ namespace CANopentool
                 }
                 else
                 {
-                    string strErr = "VCI3Driver FAILED BUS_ACCESS_LAYER";
-                    ErrorOutNamespace.ErrorOut.ReportErrorCanInitError(strErr);
+                    ErrorOutNamespace.ErrorOut.ReportErrorCanInitError("VCI3Driver FAILED BUS_ACCESS_LAYER");
 
                     Close();
                     return false;
@@ -150,12 +148,9 @@ namespace CANopentool
             }
             catch (System.Exception ex)
             {
-                string strExcp = ex.ToString();
-                string strMessage = string.Format("VCI3Driver EXCEPTION: {0}", strExcp);
+                string strMessage = string.Format("VCI3Driver EXCEPTION: {0}", ex);
                 System.Console.WriteLine(strMessage);
-
-                string strErr = strMessage;
-                ErrorOutNamespace.ErrorOut.ReportErrorCanInitError(strErr);
+                ErrorOutNamespace.ErrorOut.ReportErrorCanInitError(strMessage);
 
                 Close();
                 return false;
@@ -309,14 +304,11 @@ namespace CANopentool
                 msg[s] = message.data[s];
             }
 
-            bool retVal = writer.SendMessage(msg);
-
-            return retVal;
+            return writer.SendMessage(msg);
         }
 
         /// <summary>
-        /// Same as SendMessage, but the frame is marked extended. The later true overrides the
-        /// false set just above.
+        /// Same as SendMessage, but the frame is marked extended.
         /// </summary>
         public bool SendMessageExt(ExtCanMessage message)
         {
@@ -324,7 +316,6 @@ namespace CANopentool
             msg.Identifier = (uint)message.id;
             msg.FrameType = Ixxat.Vci3.Bal.Can.CanMsgFrameType.Data;
             msg.SelfReceptionRequest = false;
-            msg.ExtendedFrameFormat = false;
             msg.DataLength = (byte)message.length;
             msg.ExtendedFrameFormat = true;
             msg.RemoteTransmissionRequest = message.rtr;
@@ -334,9 +325,7 @@ namespace CANopentool
                 msg[s] = message.data[s];
             }
 
-            bool retVal = writer.SendMessage(msg);
-
-            return retVal;
+            return writer.SendMessage(msg);
         }
 
         /// <summary>
@@ -356,7 +345,7 @@ namespace CANopentool
         /// </summary>
         public bool GetMessage(out StdCanMessage agtMessage, uint timeout)
         {
-            Ixxat.Vci3.Bal.Can.CanMessage stcCanMsg = new Ixxat.Vci3.Bal.Can.CanMessage();
+            Ixxat.Vci3.Bal.Can.CanMessage stcCanMsg;
             agtMessage = new StdCanMessage();
             if (reader.ReadMessage(out stcCanMsg) == false)
             {
@@ -385,8 +374,8 @@ namespace CANopentool
         }
 
         /// <summary>
-        /// Disposes obj if it implements IDisposable and skips it if it is null. Setting obj to
-        /// null clears only the local parameter; the driver's fields keep their references.
+        /// Disposes obj if it implements IDisposable and skips it if it is null. The driver's fields
+        /// keep their references.
         /// </summary>
         private static void DisposeVciObject(object obj)
         {
@@ -396,7 +385,6 @@ namespace CANopentool
                 if (null != dispose)
                 {
                     dispose.Dispose();
-                    obj = null;
                 }
             }
         }
