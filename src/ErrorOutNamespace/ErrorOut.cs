@@ -45,9 +45,7 @@ namespace ErrorOutNamespace
             // closed.
             m_singleton.TestIt();
 
-            string briefInfo = "EndOfTest";
-            string bulkInfo = "EndOfTestBulkInfo";
-            ErrorOut.ReportError(briefInfo, bulkInfo);
+            ErrorOut.ReportError("EndOfTest", "EndOfTestBulkInfo");
         }
 
         /// <summary>
@@ -56,8 +54,7 @@ namespace ErrorOutNamespace
         /// <param name="bulkInfo"></param>
         public static void ReportErrorCanInitError(string bulkInfo)
         {
-            string briefInfo = "Could not initialize CAN";
-            ReportError(briefInfo, bulkInfo);
+            ReportError("Could not initialize CAN", bulkInfo);
         }
 
         /// <summary>
@@ -140,9 +137,6 @@ namespace ErrorOutNamespace
             /// <param name="parameter">The error messages</param>
             private void ThreadBody(object parameter)
             {
-                // Convert the parameter into a string array.
-                string[] info = parameter as string[];
-
                 // Loop until all of the pending info has been handled.
                 string[] pendingInfo;
                 // Shows the queued errors one by one as modal dialogs, in the order they arrived.
@@ -184,8 +178,7 @@ namespace ErrorOutNamespace
                 string itemStrBase = GetInfoStrBase(info, index);
 
                 // Normalize the line breaks.
-                int offset = itemStrBase.IndexOf('\n');
-                if (offset != -1)
+                if (itemStrBase.IndexOf('\n') != -1)
                 {
                     // Bare \n line breaks become \r\n, which the multiline TextBox needs to show
                     // them. Existing \r\n breaks are first folded to \n so they are not doubled.
@@ -217,8 +210,7 @@ namespace ErrorOutNamespace
                     return string.Empty;
                 }
 
-                string itemStr = info[index];
-                return itemStr;
+                return info[index];
             }
             /// <summary>
             /// List of errors that need seeing
@@ -257,19 +249,15 @@ namespace ErrorOutNamespace
             /// <returns>The error</returns>
             private string[] PopPendingInfo()
             {
-                // Initialize the result.
-                string[] result = null;
-
                 // Lock this object so that other threads that call push cannot interfere.
                 lock (this)
                 {
                     // Get the next pending info. If none, then reset the thread object and return.
-                    int itemCount = m_listOfPendingInfo.Count - 1;
                     // Clearing m_thread inside the lock means the next PushInfo starts a new
                     // thread, since a thread cannot be restarted once it has run. The thread then
                     // ends after this call. Its form is disposed first, under the same lock, so
                     // that the new thread creates a form of its own.
-                    if (itemCount == -1)
+                    if (m_listOfPendingInfo.Count == 0)
                     {
                         // Clean up.
                         if (m_form != null)
@@ -282,7 +270,7 @@ namespace ErrorOutNamespace
                     }
 
                     // Get the next string in the list.
-                    result = m_listOfPendingInfo[0];
+                    string[] result = m_listOfPendingInfo[0];
 
                     // Remove the result from the list of pending info.
                     m_listOfPendingInfo.RemoveAt(0);
@@ -343,8 +331,7 @@ namespace ErrorOutNamespace
                     bulkInfo = string.Empty;
                 }
 
-                string[] newItem;
-                newItem = new string[] { shortInfo, bulkInfo };
+                string[] newItem = new string[] { shortInfo, bulkInfo };
 
                 // Lock this object so that other threads that call PopPendingInfo cannot interfere.
                 lock (this)
@@ -399,8 +386,7 @@ namespace ErrorOutNamespace
 
                         ErrorOut.ReportError("Error3", exceptionText1);
                     }
-                    int time = 600;
-                    System.Threading.Thread.Sleep(time);
+                    System.Threading.Thread.Sleep(600);
                 }
             }
         }
