@@ -111,8 +111,7 @@ namespace CANopentool
 		{
 			can = driver;
 
-			bool ret;
-			ret = can.Init(baudRate, net);
+			bool ret = can.Init(baudRate, net);
 			if (ret == true){
 				canInitialized = true;
 				
@@ -326,7 +325,7 @@ namespace CANopentool
 							if (m_receiveQueue.Count > 0) {
 								gotmsg = true;
 								recvMessage = m_receiveQueue.Dequeue();
-								myTimer.Interval = 6000;//6000
+								myTimer.Interval = 6000;
 								myTimer.Start();
 								// Bit 7 of the sequence byte marks the last segment of the whole
 								// upload; only that segment is cut down to
@@ -617,8 +616,8 @@ namespace CANopentool
 			}
 			else
 			{
-				sendMessage.data[1] = (byte)(0x00);
-				sendMessage.data[2] = (byte)(0x00);
+				sendMessage.data[1] = 0x00;
+				sendMessage.data[2] = 0x00;
 			}
 			sendMessage.data[3] = 0x00;
 			sendMessage.data[4] = 0x00;
@@ -715,9 +714,9 @@ namespace CANopentool
 							sendMsg.data[2] = recvMsg.data[2];
 							sendMsg.data[3] = recvMsg.data[3];
 							sendMsg.data[4] = (byte)blocksize;
-							sendMsg.data[5] = (byte)0x00;
-							sendMsg.data[6] = (byte)0x00;
-							sendMsg.data[7] = (byte)0x00;
+							sendMsg.data[5] = 0x00;
+							sendMsg.data[6] = 0x00;
+							sendMsg.data[7] = 0x00;
 							can.SendMessage(sendMsg);
 							seq = (char)0x01;
 							num_bytes_recv = 0;
@@ -735,7 +734,7 @@ namespace CANopentool
 							num_bytes_recv += 7;
 							if ((recvMsg.data[0] & 0x80) != 0){ // last Sender message
 								state = downloadstate.LASTMESSAGE;
-								sendMsg.data[0] = (byte)(0xA2); // SDO Block Donwload Answer
+								sendMsg.data[0] = 0xA2; // SDO Block Donwload Answer
 								sendMsg.data[1] = (byte)seq;
 								sendMsg.data[2] = (byte)blocksize;
 								sendMsg.data[3] = 0x00;
@@ -750,7 +749,7 @@ namespace CANopentool
 								// incremented, so the next block starts again at segment 1.
 								if (seq == blocksize) {
 									seq = (char) 0;
-									sendMsg.data[0] = (byte)(0xA2); // SDO Block Donwload Answer
+									sendMsg.data[0] = 0xA2; // SDO Block Donwload Answer
 									sendMsg.data[1] = (byte)blocksize;
 									sendMsg.data[2] = (byte)blocksize;
 									sendMsg.data[3] = 0x00;
@@ -775,7 +774,7 @@ namespace CANopentool
 							int num_unused_bytes = ((recvMsg.data[0] & 0x1C)>>2);
 							num_bytes_recv -= (uint)num_unused_bytes;
 							if (num_bytes_recv == size){
-								sendMsg.data[0] = (byte)0xA1;
+								sendMsg.data[0] = 0xA1;
 								sendMsg.data[1] = 0x00;
 								sendMsg.data[2] = 0x00;
 								sendMsg.data[3] = 0x00;
@@ -967,7 +966,6 @@ namespace CANopentool
 			}
 
 			SENDRESULT retVal = SENDRESULT.RESULT_OK;
-			IntPtr pdwValue = IntPtr.Zero;
 
 			StdCanMessage sendmsg = new StdCanMessage();
 			StdCanMessage recvmsg = new StdCanMessage();
@@ -1206,9 +1204,7 @@ namespace CANopentool
 		public void LoadTest(Object data)
 		{
 			ushort cntr = 0;
-			uint num_messages;
-
-			num_messages = ((LoadTestInfo)data).messages;
+			uint num_messages = ((LoadTestInfo)data).messages;
 			uint id = ((LoadTestInfo)data).id;
 			uint sleeptime = ((LoadTestInfo)data).sleep;
 			uint msg_data_size = ((LoadTestInfo)data).datasize;
@@ -1260,7 +1256,7 @@ namespace CANopentool
 		/// </summary>
 		public void Supervision()
 		{
-			StdCanMessage message = new StdCanMessage();
+			StdCanMessage message;
 			bool ret;
 			while (supervisionRunning == true) {
 				for (int i = 0; i < 100 && supervisionRunning == true; i++)
